@@ -106,6 +106,20 @@ namespace Conv
                         // В случае неудачи - просто добавляем цвет в палитру
                         if (findIndex == 0)
                         {
+                            // The limit check comes before the new entry is written, so the last
+                            // entry, at offset 1148, is still accepted. For the 257th colour
+                            // LenPlt is already 1152, which is more than 1151, so the method
+                            // returns without writing past the end of the palette.
+                            // Если длина листа превысила максимальный размер (учитывая, что элемент палитры четырехбайтовый)
+                            if (LenPlt > 1151)
+                            {
+                                // Code 1 means the palette overflowed. Main relies on this value
+                                // to raise the tolerance and try again. The output file has
+                                // already been partly written, and the palette file is not written
+                                // at all.
+                                return 1;
+                            }
+
                             // Each palette entry stores the pixel's four bytes in reverse order:
                             // byte i+3 goes first and byte i goes last. The comparison in the
                             // search loop uses this same reversed order.
@@ -116,20 +130,7 @@ namespace Conv
 
                             // Указываем найденным индексом - добавленный присваиваем искомому, а длину листа палитры увеличиваем
                             findIndex = LenPlt;
-                            // The limit check comes after the increment, so the last entry, at
-                            // offset 1148, is still accepted. The 257th colour would push LenPlt
-                            // to 1156, which is more than 1151, so the method returns.
                             LenPlt += 4;
-
-                            // Если длина листа превысила максимальный размер (учитывая, что элемент палитры четырехбайтовый)
-                            if (LenPlt > 1151)
-                            {
-                                // Code 1 means the palette overflowed. Main relies on this value
-                                // to raise the tolerance and try again. The output file has
-                                // already been partly written, and the palette file is not written
-                                // at all.
-                                return 1;
-                            }
                         }
 
                         // Записывем индекс цвета
