@@ -54,8 +54,7 @@ namespace Conv
                 string PltH = "000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000020000000000002000000000008000000FF0000000000000000000000000000000010000000000000000000000000000000000000";
                 for (int i = 0; i < 12; i++)
                 {
-                    byte tByte = byte.Parse(temp.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
-                    dO[i] = tByte;
+                    dO[i] = byte.Parse(temp.Substring(i * 2, 2), NumberStyles.HexNumber);
                 }
                 for (int i = 0; i < 8; i++)
                 {
@@ -65,15 +64,13 @@ namespace Conv
                 }
                 for (int i = 0; i < 108; i++)
                 {
-                    byte tByte = byte.Parse(PltH.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
-                    dO[20 + i] = tByte;
+                    dO[20 + i] = byte.Parse(PltH.Substring(i * 2, 2), NumberStyles.HexNumber);
                 }
 
                 temp = "444453207C000000071008000100000000040000000400000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000020000000000002000000000008000000FF0000000000000000000000000000000010000000000000000000000000000000000000";
                 for (int i = 0; i < 128; i++)
                 {
-                    byte tByte = byte.Parse(temp.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
-                    Plt[i] = tByte;
+                    Plt[i] = byte.Parse(temp.Substring(i * 2, 2), NumberStyles.HexNumber);
                 }
 
                 // Конвертируем байты и формируем палитру
@@ -134,11 +131,10 @@ namespace Conv
                         }
 
                         // Записывем индекс цвета
-                        byte tByte = (byte)((findIndex - 128) / 4);
                         // The index is the entry's offset minus 128, divided by 4. For example,
                         // offset 136 gives (136 − 128) / 4 = 2, which is always in the range
                         // 0–255.
-                        OutStream.WriteByte(tByte);
+                        OutStream.WriteByte((byte)((findIndex - 128) / 4));
                     }
                     OutStream.Close();
                 }
